@@ -1,0 +1,17 @@
+using System;
+using System.IO.Compression;
+using System.Security.Cryptography;
+
+internal static class SetupBuild
+{
+    internal const string Version = "1.6.12";
+    /// <summary>
+    /// Lowercase hex SHA-256 digest: 64 characters for 32 bytes.
+    /// </summary>
+    internal const string WorkerSha256 = "41fcf1c7ad3ce9247db74730241db59e0ce693ce36c4ebaa31986b995361b825";
+    /// <summary>
+    /// Kept with TermsSha256 to record which terms text was accepted.
+    /// </summary>
+    internal const string TermsVersion = "2026-12-01.1";
+    internal const string TermsSha256 = "02aa2847876bb37d6884b7a6dcb7e33432814df3405394c908fae1ad027bcfcb";
+}
