@@ -77,18 +77,17 @@ internal sealed class BelmerelSetup : Form {
   void SaveTerms(object sender, EventArgs args) {
     try {
       using (SaveFileDialog dialog=new SaveFileDialog{Title="Save your license terms",FileName="BELMEREL-Brain-Software-License-2026-12-01.1.txt",Filter="Text file (*.txt)|*.txt",OverwritePrompt=true})
-        if (dialog.ShowDialog(this)==DialogResult.OK) { File.WriteAllText(dialog.FileName, termsText, new UTF8Encoding(false)); Log("terms-copy-saved", new { version=termsVersion, sha256="02aa2847876bb37d6884b7a6dcb7e33432814df3405394c908fae1ad027bcfcb" }); }
+        if (dialog.ShowDialog(this)==DialogResult.OK) { File.WriteAllText(dialog.FileName, termsText, new UTF8Encoding(false)); Log("terms-copy-saved", new { version=termsVersion, sha256=SetupBuild.TermsSha256 }); }
     } catch(Exception exception) { error.Text="The copy could not be saved. Choose a folder you can write to and try again."; Log("terms-save-failed", new { type=exception.GetType().Name }); }
   }
 
   BelmerelSetup(string[] args) {
     termsText=ResourceText("BelmerelTerms"); privacyText=ResourceText("BelmerelPrivacy"); guideText=ResourceText("BelmerelGuide");
     // The digest is taken over the raw resource bytes, not over the decoded termsText, so a change
-    // of encoding or byte-order mark alters it. The same literal is compared against the installed
-    // legal file and written to the log, the receipt and the worker arguments, so every copy must
-    // change together.
+    // of encoding or byte-order mark alters it. The same SetupBuild.TermsSha256 is compared against
+    // the installed legal file and written to the log, the receipt and the worker arguments.
     using (Stream terms=Assembly.GetExecutingAssembly().GetManifestResourceStream("BelmerelTerms"))
-      if (Hash(terms)!="02aa2847876bb37d6884b7a6dcb7e33432814df3405394c908fae1ad027bcfcb") throw new IOException("The license terms do not match this setup package.");
+      if (Hash(terms)!=SetupBuild.TermsSha256) throw new IOException("The license terms do not match this setup package.");
     string logDirectory=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BELMEREL-Brain-Setup", "Logs");
     // The GUID gives every run its own log file, so concurrent or repeated runs never append to
     // each other's log.
@@ -110,7 +109,7 @@ internal sealed class BelmerelSetup : Form {
     // alike.
     FormClosing+=(s,e)=>{ if(installing){e.Cancel=true;return;} Log(installed?"closed-after-install":"cancelled-before-commit",new {page=PageName(),installed}); };
     agree.CheckedChanged+=(s,e)=>{ if(page==1) next.Enabled=agree.Checked; }; Shown+=(s,e)=>Render();
-    Log("opened", new { version="1.6.12", workerSha256="41fcf1c7ad3ce9247db74730241db59e0ce693ce36c4ebaa31986b995361b825", termsVersion, termsSha256="02aa2847876bb37d6884b7a6dcb7e33432814df3405394c908fae1ad027bcfcb", scope="ordinary-user decision UI; Windows elevation only at commit" });
+    Log("opened", new { version="1.6.12", workerSha256=SetupBuild.WorkerSha256, termsVersion, termsSha256=SetupBuild.TermsSha256, scope="ordinary-user decision UI; Windows elevation only at commit" });
   }
   /// <summary>
   /// page must stay within 0 to 4, or the lookup throws.
@@ -152,7 +151,7 @@ internal sealed class BelmerelSetup : Form {
   }
   void Next(object sender, EventArgs args) {
     if (page==0) { page=1; Render(); return; }
-    if (page==1) { if(!agree.Checked) return; Log("terms-accepted", new{version=termsVersion, sha256="02aa2847876bb37d6884b7a6dcb7e33432814df3405394c908fae1ad027bcfcb"}); page=2; Render(); return; }
+    if (page==1) { if(!agree.Checked) return; Log("terms-accepted", new{version=termsVersion, sha256=SetupBuild.TermsSha256}); page=2; Render(); return; }
     // installing is set before Render, so the close guard is active before the worker starts.
     // Install returns at its first await, and the UI thread stays responsive.
     if (page==2) { try { installDirectory=ValidateDirectory(destination.Text); } catch(Exception exception) { error.Text=exception.Message; Log("directory-rejected", new{reason=exception.Message}); return; } page=3; installing=true; Render(); Install(false); return; }
@@ -229,15 +228,15 @@ internal sealed class BelmerelSetup : Form {
     try {
       Status("Preparing the signed installation package...");
       using(Stream input=Assembly.GetExecutingAssembly().GetManifestResourceStream("BelmerelWorker")) using(FileStream output=new FileStream(worker,FileMode.CreateNew,FileAccess.Write,FileShare.None)) input.CopyTo(output);
-      if(HashFile(worker)!="41fcf1c7ad3ce9247db74730241db59e0ce693ce36c4ebaa31986b995361b825") throw new IOException("The installation package did not pass its file check.");
+      if(HashFile(worker)!=SetupBuild.WorkerSha256) throw new IOException("The installation package did not pass its file check.");
       // The copy is reopened allowing only readers, so no process can rewrite it between the
       // digest check and the launch.
       using(FileStream workerLock=new FileStream(worker,FileMode.Open,FileAccess.Read,FileShare.Read)) {
         Status("Waiting for Windows approval, then installing BELMEREL Brain...");
-        Log("worker-requested", new{workerSha256="41fcf1c7ad3ce9247db74730241db59e0ce693ce36c4ebaa31986b995361b825", termsSha256="02aa2847876bb37d6884b7a6dcb7e33432814df3405394c908fae1ad027bcfcb", context=silent?"explicit-command-line":"interactive-checkbox"});
+        Log("worker-requested", new{workerSha256=SetupBuild.WorkerSha256, termsSha256=SetupBuild.TermsSha256, context=silent?"explicit-command-line":"interactive-checkbox"});
         // Verb "runas" triggers the elevation prompt. The terms digest is passed so the worker
         // receives the same value the silent path requires.
-        ProcessStartInfo start=new ProcessStartInfo(worker,"/S /TERMS_SHA256=02aa2847876bb37d6884b7a6dcb7e33432814df3405394c908fae1ad027bcfcb /D="+installDirectory){UseShellExecute=true,Verb="runas",WindowStyle=ProcessWindowStyle.Hidden,WorkingDirectory=workerDirectory};
+        ProcessStartInfo start=new ProcessStartInfo(worker,"/S /TERMS_SHA256="+SetupBuild.TermsSha256+" /D="+installDirectory){UseShellExecute=true,Verb="runas",WindowStyle=ProcessWindowStyle.Hidden,WorkingDirectory=workerDirectory};
         // Blocks until the elevated worker ends. Any nonzero exit code aborts before the files are
         // checked or a receipt is written.
         using(Process process=Process.Start(start)) { process.WaitForExit(); Log("worker-exited", new{exitCode=process.ExitCode}); if(process.ExitCode!=0) throw new IOException("The installation did not complete (code "+process.ExitCode+"). Your memories remain in your Windows profile."); }
@@ -261,13 +260,13 @@ internal sealed class BelmerelSetup : Form {
       if(!path.StartsWith(Path.GetFullPath(root)+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase) || HashFile(path)!=Convert.ToString(file["sha256"])) throw new IOException("An installed file did not pass its file check.");
     }
     // The installed license must be byte-identical to the embedded terms resource.
-    if(HashFile(Path.Combine(root,"legal","SOFTWARE-LICENSE.txt"))!="02aa2847876bb37d6884b7a6dcb7e33432814df3405394c908fae1ad027bcfcb") throw new IOException("The installed license terms do not match the accepted terms.");
+    if(HashFile(Path.Combine(root,"legal","SOFTWARE-LICENSE.txt"))!=SetupBuild.TermsSha256) throw new IOException("The installed license terms do not match the accepted terms.");
   }
   void WriteReceipt(bool silent) {
     // The receipt goes to the roaming profile of the user running setup and is overwritten on each
     // install.
     string directory=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),"BELMEREL-Brain-Native"); Directory.CreateDirectory(directory);
-    var receipt=new { documentId="belmerel-selfhost-license", version=termsVersion, sha256="02aa2847876bb37d6884b7a6dcb7e33432814df3405394c908fae1ad027bcfcb", acceptedAt=DateTime.UtcNow.ToString("o"), method=silent?"explicit-command-line":"interactive-checkbox", appVersion="1.6.12", models=new[]{"free","home","enterprise"}, scope="Local installation acknowledgement; not a purchase, marketing consent or proof of a person's legal identity" };
+    var receipt=new { documentId="belmerel-selfhost-license", version=termsVersion, sha256=SetupBuild.TermsSha256, acceptedAt=DateTime.UtcNow.ToString("o"), method=silent?"explicit-command-line":"interactive-checkbox", appVersion="1.6.12", models=new[]{"free","home","enterprise"}, scope="Local installation acknowledgement; not a purchase, marketing consent or proof of a person's legal identity" };
     File.WriteAllText(Path.Combine(directory,"license-terms-acceptance.json"),json.Serialize(receipt),new UTF8Encoding(false));
   }
   static void FocusExistingSetup() {
@@ -279,9 +278,9 @@ internal sealed class BelmerelSetup : Form {
   }
   [STAThread] static int Main(string[] args) {
     bool owns=false;
-    // One instance per user SID in the session-local namespace. Other users, or the same user in
-    // another session, are not blocked.
-    using(Mutex mutex=new Mutex(false, @"Local\BELMEREL-Brain-Setup-"+WindowsIdentity.GetCurrent().User.Value)) {
+    // One instance per user name in the session-local namespace (Mono has no user SID). Other
+    // users, or the same user in another session, are not blocked.
+    using(Mutex mutex=new Mutex(false, @"Local\BELMEREL-Brain-Setup-"+Environment.UserName)) {
       // An abandoned mutex still transfers ownership, so a crashed earlier run does not lock setup
       // out.
       try { owns=mutex.WaitOne(0); } catch(AbandonedMutexException) { owns=true; }
@@ -297,7 +296,7 @@ internal sealed class BelmerelSetup : Form {
       // Silent mode still runs the constructor, so the resource digest check and logging apply. It
       // requires the exact terms digest and returns 18 otherwise.
       if(args.Any(a=>string.Equals(a,"/S",StringComparison.OrdinalIgnoreCase))) {
-        if(Option(args,"/TERMS_SHA256=")!="02aa2847876bb37d6884b7a6dcb7e33432814df3405394c908fae1ad027bcfcb") return 18;
+        if(Option(args,"/TERMS_SHA256=")!=SetupBuild.TermsSha256) return 18;
         setup.installDirectory=ValidateDirectory(setup.installDirectory); setup.InstallWorker(true); return 0;
       }
       // resultCode starts at 1, so closing before the finish page returns 1.

@@ -13,5 +13,5 @@ internal static class SetupBuild
     /// Kept with TermsSha256 to record which terms text was accepted.
     /// </summary>
     internal const string TermsVersion = "2026-12-01.1";
-    internal const string TermsSha256 = "02aa2847876bb37d6884b7a6dcb7e33432814df3405394c908fae1ad027bcfcb";
+    internal const string TermsSha256 = "c7113304050814020e736914e5c334efe0e89a8b0ed255e2c1f51b44cb22dc94";
 }
