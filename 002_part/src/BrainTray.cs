@@ -115,12 +115,12 @@ internal sealed class BrainTray : ApplicationContext
             else MessageBox.Show(Text("Die mitgelieferte Hilfe fehlt. Bitte das installierte Update prüfen.", "The packaged help is missing. Check the installed update."), "BELMEREL Brain", MessageBoxButtons.OK, MessageBoxIcon.Information);
         });
         start.Text = Text("Server starten", "Start server"); start.Click += delegate { manualStop = false; StartServer(); }; menu.Items.Add(start);
-        stop.Text = Text("Server & Caddy beenden", "Stop server & Caddy"); stop.Click += async delegate { manualStop = true; await StopServer(); }; menu.Items.Add(stop);
+        stop.Text = Text("Server && Caddy beenden", "Stop server && Caddy"); stop.Click += async delegate { manualStop = true; await StopServer(); }; menu.Items.Add(stop);
         menu.Items.Add(Text("Protokollordner öffnen", "Open log folder"), null, delegate { Process.Start("explorer.exe", Quote(Path.Combine(data, "logs"))); });
         menu.Items.Add(new ToolStripSeparator());
         autostart.Text = Text("Mit Windows starten", "Start with Windows"); autostart.Checked = IsAutostart(); autostart.Click += delegate { ToggleAutostart(); }; menu.Items.Add(autostart);
         // The tray exits only if stopping the services succeeded.
-        menu.Items.Add(Text("Beenden (Server & Caddy)", "Quit (server & Caddy)"), null, async delegate { manualStop = true; if (await StopServer()) ExitThread(); });
+        menu.Items.Add(Text("Beenden (Server && Caddy)", "Quit (server && Caddy)"), null, async delegate { manualStop = true; if (await StopServer()) ExitThread(); });
         icon.ContextMenuStrip = menu;
         // Both events are auto-reset, so each signal is acted on once; quitting is checked before
         // showing.
