@@ -38,7 +38,7 @@ public class TrayTests
         return (BrainTray)Activator.CreateInstance(typeof(BrainTray), BindingFlags.Instance | BindingFlags.NonPublic, null, new object[] { Guid.NewGuid().ToString("N"), false }, null);
     }
 
-    static void Until(Func<bool> condition, int seconds = 20)
+    internal static void Until(Func<bool> condition, int seconds = 20)
     {
         Stopwatch watch = Stopwatch.StartNew();
         while (!condition())

@@ -8,7 +8,7 @@ internal static class SetupBuild
     /// <summary>
     /// Lowercase hex SHA-256 digest: 64 characters for 32 bytes.
     /// </summary>
-    internal const string WorkerSha256 = "41fcf1c7ad3ce9247db74730241db59e0ce693ce36c4ebaa31986b995361b825";
+    internal const string WorkerSha256 = "296c6b5faa29da3767844768032b04e68352f56dabd617d4afce1c0f3c36b4ac";
     /// <summary>
     /// Kept with TermsSha256 to record which terms text was accepted.
     /// </summary>
