@@ -12,8 +12,6 @@ using Xunit;
 
 public class TrayTests
 {
-    static readonly string root = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
-
     static int FreePort()
     {
         TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
