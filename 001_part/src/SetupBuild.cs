@@ -8,7 +8,7 @@ internal static class SetupBuild
     /// <summary>
     /// Lowercase hex SHA-256 digest: 64 characters for 32 bytes.
     /// </summary>
-    internal const string WorkerSha256 = "296c6b5faa29da3767844768032b04e68352f56dabd617d4afce1c0f3c36b4ac";
+    internal const string WorkerSha256 = "41ae5365b2b52052d548114126fcbfa514307cc98a8566c0e96edd00f6ed69b0";
     /// <summary>
     /// Kept with TermsSha256 to record which terms text was accepted.
     /// </summary>

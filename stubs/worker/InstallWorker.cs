@@ -23,7 +23,7 @@ static class InstallWorker
         int folderAt = Array.FindIndex(args, a => a.StartsWith("/D=", StringComparison.OrdinalIgnoreCase));
         string terms = args.Select(a => a.StartsWith("/TERMS_SHA256=", StringComparison.OrdinalIgnoreCase) ? a.Substring(14) : null).FirstOrDefault(a => a != null);
         if (string.IsNullOrEmpty(app) || !Directory.Exists(app) || folderAt < 0) { Console.Error.WriteLine("Usage: BELMEREL_APP_DIR=<app folder> /S /TERMS_SHA256=<digest> /D=<folder>"); return 2; }
-        app = Path.GetFullPath(app);
+        app = Path.GetFullPath(app).TrimEnd(Path.DirectorySeparatorChar);
         if (terms != HashFile(Path.Combine(app, "legal", "SOFTWARE-LICENSE.txt"))) { Console.Error.WriteLine("The terms digest does not match this package."); return 3; }
         string target = string.Join(" ", args.Skip(folderAt)).Substring(3);
         var files = new System.Collections.Generic.List<object>();
