@@ -143,7 +143,7 @@ public class TrayTests
     }
 
     [Fact]
-    public void ReadPortPrefersTheUserConfigOverTheInstallConfigAndIgnoresForeignRuntimeFiles()
+    public void ReadPortPrefersTheUserConfigOverTheInstallConfigAndTakesOnlyThisInstallsRuntimeFile()
     {
         string install = SetupTests.NewFolder(), data = NewAppData(80);
         MethodInfo readPort = typeof(BrainTray).GetMethod("ReadPort", BindingFlags.Static | BindingFlags.NonPublic);
@@ -157,5 +157,21 @@ public class TrayTests
         Assert.Equal(20001, port());
         File.WriteAllText(Path.Combine(data, "runtime.json"), "{\"pid\":" + Process.GetCurrentProcess().Id + ",\"adminPort\":20003}");
         Assert.Equal(20001, port());
+
+        // An install without the compiled engine runs its server with the bundled node runtime.
+        string node = Path.Combine(install, "runtime", "node.exe");
+        int live = FreePort();
+        Directory.CreateDirectory(Path.GetDirectoryName(node));
+        File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "belmerel-brain.exe"), node);
+        File.WriteAllText(Path.Combine(install, "runtime", "config.json"), "{\"adminPort\":" + live + "}");
+        using (Process server = Process.Start(new ProcessStartInfo(node, "serve") { UseShellExecute = false }))
+        {
+            try
+            {
+                Until(() => Read(Path.Combine(data, "runtime.json")).Contains("\"adminPort\":" + live));
+                Assert.Equal(live, port());
+            }
+            finally { server.Kill(); }
+        }
     }
 }

@@ -353,10 +353,11 @@ internal sealed class BrainTray : ApplicationContext
             using (Process owner = Process.GetProcessById(Convert.ToInt32(routes["pid"])))
             {
                 // The runtime file counts only if its pid is alive, runs this install's engine
-                // executable and the file was written no earlier than five seconds before that
-                // process started, so a stale file whose pid was reused is rejected. Any read,
-                // parse or access failure yields false.
-                if (owner.HasExited || !String.Equals(owner.MainModule.FileName, Path.Combine(root, "belmerel-brain.exe"), StringComparison.OrdinalIgnoreCase)
+                // executable or bundled node runtime and the file was written no earlier than five
+                // seconds before that process started, so a stale file whose pid was reused is
+                // rejected. Any read, parse or access failure yields false.
+                string module = owner.MainModule.FileName;
+                if (owner.HasExited || !(String.Equals(module, Path.Combine(root, "belmerel-brain.exe"), StringComparison.OrdinalIgnoreCase) || String.Equals(module, Path.Combine(root, "runtime", "node.exe"), StringComparison.OrdinalIgnoreCase))
                     || File.GetLastWriteTimeUtc(path) < owner.StartTime.ToUniversalTime().AddSeconds(-5)) return false;
                 int candidate = Convert.ToInt32(routes["adminPort"]);
                 if (candidate < 1024 || candidate > 65535) return false;
