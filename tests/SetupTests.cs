@@ -38,7 +38,7 @@ public class SetupTests
         Button next = Field<Button>(setup, "next"), back = Field<Button>(setup, "back");
         next.PerformClick();
         Assert.Equal(1, Field<int>(setup, "page"));
-        Assert.Equal(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../001_part/BelmerelTerms.txt")), Field<RichTextBox>(setup, "terms").Text);
+        Assert.Equal(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../BELMEREL-Brain-Setup/BelmerelTerms.txt")), Field<RichTextBox>(setup, "terms").Text);
         Assert.False(next.Enabled);
         next.PerformClick();
         Assert.Equal(1, Field<int>(setup, "page"));
@@ -78,7 +78,7 @@ public class SetupTests
     }
 
     static readonly string bin = AppDomain.CurrentDomain.BaseDirectory;
-    static readonly string app = Path.GetFullPath(Path.Combine(bin, "../../../../002_part/bin", new DirectoryInfo(bin).Parent.Name, "net48"));
+    static readonly string app = Path.GetFullPath(Path.Combine(bin, "../../../../BELMEREL-Brain-Tray/bin", new DirectoryInfo(bin).Parent.Name, "net48"));
 
     static int RunSetup(string settings, params string[] args)
     {
