@@ -3,11 +3,9 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Reflection;
 using System.Security.Cryptography;
-using System.Security.Principal;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -16,7 +14,6 @@ using System.Windows.Forms;
 using Microsoft.Win32;
 
 internal sealed class BelmerelSetup : Form {
-  const string termsVersion = "2026-12-01.1";
   readonly Color ink = Color.FromArgb(21, 60, 66), mint = Color.FromArgb(195, 244, 223), paper = Color.FromArgb(245, 248, 246);
   readonly Panel content = new Panel();
   readonly Label title = new Label(), subtitle = new Label(), stepLabel = new Label(), error = new Label();
@@ -77,7 +74,7 @@ internal sealed class BelmerelSetup : Form {
   void SaveTerms(object sender, EventArgs args) {
     try {
       using (SaveFileDialog dialog=new SaveFileDialog{Title="Save your license terms",FileName="BELMEREL-Brain-Software-License-2026-12-01.1.txt",Filter="Text file (*.txt)|*.txt",OverwritePrompt=true})
-        if (dialog.ShowDialog(this)==DialogResult.OK) { File.WriteAllText(dialog.FileName, termsText, new UTF8Encoding(false)); Log("terms-copy-saved", new { version=termsVersion, sha256=SetupBuild.TermsSha256 }); }
+        if (dialog.ShowDialog(this)==DialogResult.OK) { File.WriteAllText(dialog.FileName, termsText, new UTF8Encoding(false)); Log("terms-copy-saved", new { version=SetupBuild.TermsVersion, sha256=SetupBuild.TermsSha256 }); }
     } catch(Exception exception) { error.Text="The copy could not be saved. Choose a folder you can write to and try again."; Log("terms-save-failed", new { type=exception.GetType().Name }); }
   }
 
@@ -109,7 +106,7 @@ internal sealed class BelmerelSetup : Form {
     // alike.
     FormClosing+=(s,e)=>{ if(installing){e.Cancel=true;return;} Log(installed?"closed-after-install":"cancelled-before-commit",new {page=PageName(),installed}); };
     agree.CheckedChanged+=(s,e)=>{ if(page==1) next.Enabled=agree.Checked; }; Shown+=(s,e)=>Render();
-    Log("opened", new { version="1.6.12", workerSha256=SetupBuild.WorkerSha256, termsVersion, termsSha256=SetupBuild.TermsSha256, scope="ordinary-user decision UI; Windows elevation only at commit" });
+    Log("opened", new { version=SetupBuild.Version, workerSha256=SetupBuild.WorkerSha256, termsVersion=SetupBuild.TermsVersion, termsSha256=SetupBuild.TermsSha256, scope="ordinary-user decision UI; Windows elevation only at commit" });
   }
   /// <summary>
   /// page must stay within 0 to 4, or the lookup throws.
@@ -151,7 +148,7 @@ internal sealed class BelmerelSetup : Form {
   }
   void Next(object sender, EventArgs args) {
     if (page==0) { page=1; Render(); return; }
-    if (page==1) { if(!agree.Checked) return; Log("terms-accepted", new{version=termsVersion, sha256=SetupBuild.TermsSha256}); page=2; Render(); return; }
+    if (page==1) { if(!agree.Checked) return; Log("terms-accepted", new{version=SetupBuild.TermsVersion, sha256=SetupBuild.TermsSha256}); page=2; Render(); return; }
     // installing is set before Render, so the close guard is active before the worker starts.
     // Install returns at its first await, and the UI thread stays responsive.
     if (page==2) { try { installDirectory=ValidateDirectory(destination.Text); } catch(Exception exception) { error.Text=exception.Message; Log("directory-rejected", new{reason=exception.Message}); return; } page=3; installing=true; Render(); Install(false); return; }
@@ -203,7 +200,7 @@ internal sealed class BelmerelSetup : Form {
       // A non-empty folder counts as an earlier install only when package.json names
       // "belmerel-brain" and both belmerel-brain.exe and manifest.json exist. Any read or parse
       // error leaves it false.
-      bool existingBelmerel=false; try { var manifest=new JavaScriptSerializer().Deserialize<Dictionary<string,object>>(File.ReadAllText(Path.Combine(full,"package.json"))); existingBelmerel=Convert.ToString(manifest["name"])=="belmerel-brain" && File.Exists(Path.Combine(full,"belmerel-brain.exe")) && File.Exists(Path.Combine(full,"manifest.json")); } catch {}
+      bool existingBelmerel=false; try { var package=new JavaScriptSerializer().Deserialize<Dictionary<string,object>>(File.ReadAllText(Path.Combine(full,"package.json"))); existingBelmerel=Convert.ToString(package["name"])=="belmerel-brain" && File.Exists(Path.Combine(full,"belmerel-brain.exe")) && File.Exists(Path.Combine(full,"manifest.json")); } catch {}
       if (!existingBelmerel) throw new IOException("This folder contains other files. Choose an empty folder or the existing BELMEREL Brain folder.");
     }
     // A path naming an existing file skips the emptiness check above, because Directory.Exists is
@@ -214,7 +211,7 @@ internal sealed class BelmerelSetup : Form {
   async void Install(bool silent) {
     // Failure returns to the folder page with resultCode 2. error.Text is set after Render because
     // Render clears it.
-    try { await Task.Run(()=>InstallWorker(silent)); installing=false; installed=true; resultCode=0; page=4; Render(); Log("installation-complete", new{version="1.6.12",verified=true}); }
+    try { await Task.Run(()=>InstallWorker(silent)); installing=false; installed=true; resultCode=0; page=4; Render(); Log("installation-complete", new{version=SetupBuild.Version,verified=true}); }
     catch(Exception exception) { installing=false; resultCode=2; page=2; Render(); error.Text=exception.Message; Log("installation-failed", new{message=exception.Message}); }
   }
   /// <summary>
@@ -244,14 +241,14 @@ internal sealed class BelmerelSetup : Form {
       Status("Checking the installed files...");
       VerifyInstalledFiles(installDirectory);
       WriteReceipt(silent);
-      Log("installed-files-verified", new{version="1.6.12"});
+      Log("installed-files-verified", new{version=SetupBuild.Version});
     } catch(System.ComponentModel.Win32Exception exception) { if(exception.NativeErrorCode==1223) throw new IOException("Windows approval was cancelled. Nothing new was installed."); throw; }
     finally { try{if(File.Exists(worker))File.Delete(worker);if(Directory.Exists(workerDirectory)&&!Directory.EnumerateFileSystemEntries(workerDirectory).Any())Directory.Delete(workerDirectory);}catch{} }
   }
   static void VerifyInstalledFiles(string root) {
     JavaScriptSerializer serializer=new JavaScriptSerializer();
-    // The version must equal "1.6.12" exactly. A missing key throws, which also fails the install.
-    var package=serializer.Deserialize<Dictionary<string,object>>(File.ReadAllText(Path.Combine(root,"package.json"))); if(Convert.ToString(package["version"])!="1.6.12") throw new IOException("The installed version could not be confirmed.");
+    // The version must equal SetupBuild.Version exactly. A missing key throws, which also fails the install.
+    var package=serializer.Deserialize<Dictionary<string,object>>(File.ReadAllText(Path.Combine(root,"package.json"))); if(Convert.ToString(package["version"])!=SetupBuild.Version) throw new IOException("The installed version could not be confirmed.");
     var manifest=serializer.Deserialize<Dictionary<string,object>>(File.ReadAllText(Path.Combine(root,"manifest.json")));
     foreach(Dictionary<string,object> file in (System.Collections.IEnumerable)manifest["files"]) {
       string path=Path.GetFullPath(Path.Combine(root,Convert.ToString(file["path"]).Replace('/',Path.DirectorySeparatorChar)));
@@ -266,7 +263,7 @@ internal sealed class BelmerelSetup : Form {
     // The receipt goes to the roaming profile of the user running setup and is overwritten on each
     // install.
     string directory=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),"BELMEREL-Brain-Native"); Directory.CreateDirectory(directory);
-    var receipt=new { documentId="belmerel-selfhost-license", version=termsVersion, sha256=SetupBuild.TermsSha256, acceptedAt=DateTime.UtcNow.ToString("o"), method=silent?"explicit-command-line":"interactive-checkbox", appVersion="1.6.12", models=new[]{"free","home","enterprise"}, scope="Local installation acknowledgement; not a purchase, marketing consent or proof of a person's legal identity" };
+    var receipt=new { documentId="belmerel-selfhost-license", version=SetupBuild.TermsVersion, sha256=SetupBuild.TermsSha256, acceptedAt=DateTime.UtcNow.ToString("o"), method=silent?"explicit-command-line":"interactive-checkbox", appVersion=SetupBuild.Version, models=new[]{"free","home","enterprise"}, scope="Local installation acknowledgement; not a purchase, marketing consent or proof of a person's legal identity" };
     File.WriteAllText(Path.Combine(directory,"license-terms-acceptance.json"),json.Serialize(receipt),new UTF8Encoding(false));
   }
   static void FocusExistingSetup() {

@@ -1,6 +1,4 @@
 using System;
-using System.IO.Compression;
-using System.Security.Cryptography;
 
 internal static class SetupBuild
 {
