@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
-using System.Security.Principal;
 using Microsoft.Win32;
 using System.Drawing;
 using System.IO;
@@ -349,8 +348,8 @@ internal sealed class BrainTray : ApplicationContext
         try
         {
             string path = Path.Combine(Environment.GetEnvironmentVariable("APPDATA") ?? Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "BELMEREL-Brain-Native", "runtime.json");
-            var routes = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(path));
-            using (Process owner = Process.GetProcessById(Convert.ToInt32(routes["pid"])))
+            var runtime = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(path));
+            using (Process owner = Process.GetProcessById(Convert.ToInt32(runtime["pid"])))
             {
                 // The runtime file counts only if its pid is alive, runs this install's engine
                 // executable or bundled node runtime and the file was written no earlier than five
@@ -359,7 +358,7 @@ internal sealed class BrainTray : ApplicationContext
                 string module = owner.MainModule.FileName;
                 if (owner.HasExited || !(String.Equals(module, Path.Combine(root, "belmerel-brain.exe"), StringComparison.OrdinalIgnoreCase) || String.Equals(module, Path.Combine(root, "runtime", "node.exe"), StringComparison.OrdinalIgnoreCase))
                     || File.GetLastWriteTimeUtc(path) < owner.StartTime.ToUniversalTime().AddSeconds(-5)) return false;
-                int candidate = Convert.ToInt32(routes["adminPort"]);
+                int candidate = Convert.ToInt32(runtime["adminPort"]);
                 if (candidate < 1024 || candidate > 65535) return false;
                 port = candidate;
                 return true;
@@ -422,11 +421,11 @@ internal sealed class BrainTray : ApplicationContext
                     unhealthySince = now;
                 }
             }
-            if (running && health.ContainsKey("license") && health["license"] is Dictionary<string, object>) valid = Convert.ToBoolean(((Dictionary<string, object>)health["license"]).ContainsKey("valid") && Convert.ToBoolean(((Dictionary<string, object>)health["license"])["valid"]));
+            if (running && health.ContainsKey("license") && health["license"] is Dictionary<string, object>) valid = ((Dictionary<string, object>)health["license"]).ContainsKey("valid") && Convert.ToBoolean(((Dictionary<string, object>)health["license"])["valid"]);
             // With no live owned process, a leftover flag file starts the server once here.
             if (!running && !manualStop && (owned == null || owned.HasExited)) { string flag = Path.Combine(data, "belmerel-brain-restart.flag"), stackFlag = Path.Combine(data, "belmerel-brain-restart-stack.flag"); if (File.Exists(flag) || File.Exists(stackFlag)) { try { File.Delete(flag); File.Delete(stackFlag); } catch { } StartServer(); } }
             Dictionary<string, object> connections = running ? await Get("/admin/connections") : null;
-            bool proxyRunning = connections != null && connections.ContainsKey("caddy") && connections["caddy"] is Dictionary<string, object> && Convert.ToBoolean(((Dictionary<string, object>)connections["caddy"]).ContainsKey("running") && Convert.ToBoolean(((Dictionary<string, object>)connections["caddy"])["running"]));
+            bool proxyRunning = connections != null && connections.ContainsKey("caddy") && connections["caddy"] is Dictionary<string, object> && ((Dictionary<string, object>)connections["caddy"]).ContainsKey("running") && Convert.ToBoolean(((Dictionary<string, object>)connections["caddy"])["running"]);
             bool kernelReady = running && health.ContainsKey("kernel") && health["kernel"] is Dictionary<string, object> && Convert.ToString(((Dictionary<string, object>)health["kernel"])["state"]) == "ready";
             string state = running && !kernelReady ? Text("Verwaltung aktiv · Kernel prüfen", "Admin active · check kernel")
                 : running ? (valid ? Text("Server aktiv", "Server active") : Text("Server aktiv · Lizenz prüfen", "Server active · check license"))
