@@ -247,7 +247,8 @@ internal sealed class BelmerelSetup : Form {
   }
   static void VerifyInstalledFiles(string root) {
     JavaScriptSerializer serializer=new JavaScriptSerializer();
-    // The version must equal SetupBuild.Version exactly. A missing key throws, which also fails the install.
+    // The version must equal SetupBuild.Version exactly. A missing key throws, which also fails the
+    // install.
     var package=serializer.Deserialize<Dictionary<string,object>>(File.ReadAllText(Path.Combine(root,"package.json"))); if(Convert.ToString(package["version"])!=SetupBuild.Version) throw new IOException("The installed version could not be confirmed.");
     var manifest=serializer.Deserialize<Dictionary<string,object>>(File.ReadAllText(Path.Combine(root,"manifest.json")));
     foreach(Dictionary<string,object> file in (System.Collections.IEnumerable)manifest["files"]) {
